@@ -6,6 +6,7 @@ namespace TranslatorTool;
 /// to generic local messages.</summary>
 internal sealed class ApiFailure : HttpRequestException
 {
+    public ApiFailure(int status, string code) : base($"HTTP {status}" + (code.Length > 0 ? " · " + code : "")) { Status = status; Code = code; }
     public int Status { get; }
     public string Code { get; }
 }

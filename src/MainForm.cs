@@ -110,7 +110,7 @@ internal sealed class MainForm : Form, IMessageFilter {
         layout.Controls.Add(resultToolbar, 0, 4);
         var outputPanel = new SurfacePanel { Dock = DockStyle.Fill, BackColor = output.BackColor, Margin = new(0, 8, 0, 16) }; outputPanel.Controls.Add(output); layout.Controls.Add(outputPanel, 0, 5);
         var statusLine = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Margin = new(0) };
-        statusLine.Controls.Add(status); layout.Controls.Add(statusLine, 0, 6);
+        statusLine.Controls.Add(status); statusLine.Controls.Add(notice); layout.Controls.Add(statusLine, 0, 6);
         layout.SizeChanged += (_, _) => status.MaximumSize = new(Math.Max(100, layout.ClientSize.Width - layout.Padding.Horizontal), 0);
         edge = new(RestoreFromEdge, ExitApplication); Localize(); UpdateButtons();
         configure.Click += (_, _) => OpenSettings();

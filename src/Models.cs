@@ -6,10 +6,10 @@ namespace TranslatorTool;
 /// <summary>Persisted application preferences and lists.</summary>
 public sealed class Settings
 {
-    public List<string> Phrases { get; set; } = [];
+    public List<string> Phrases { get; set; } = ["你好", "好的", "谢谢", "稍等一下", "没问题"];
     /// <summary>Ordered translation fallback profiles; the first is primary.</summary>
     public List<ApiProfile> ApiProfiles { get; set; } = [];
-    public bool UseOfficialApi { get; set; } = true;
+    public bool UseOfficialApi { get; set; } = false;
     public string OfficialModel { get; set; } = "";
     public string CustomApiVerifiedHash { get; set; } = "";
 
@@ -35,16 +35,16 @@ public sealed class Settings
     public string SpeakerRole { get; set; } = "unknown";
     public string Target { get; set; } = "简体中文";
     public string EncryptedKey { get; set; } = "";
-    public int SendDelaySeconds { get; set; } = 3;
-    public bool ClearAfterSend { get; set; } = true;
+    public int SendDelaySeconds { get; set; } = 5;
+    public bool ClearAfterSend { get; set; } = false;
     public bool CheckForUpdates { get; set; } = true;
     public bool CloseToTaskbar { get; set; } = true;
-    public string LastSourceLanguage { get; set; } = "自动检测";
-    public string LastTargetLanguage { get; set; } = "English";
+    public string LastSourceLanguage { get; set; } = "";
+    public string LastTargetLanguage { get; set; } = "";
     public bool AutoCollapse { get; set; } = true;
-    public int CollapseIdleSeconds { get; set; } = 20;
+    public int CollapseIdleSeconds { get; set; } = 30;
     public string OcrLanguages { get; set; } = "chi_sim+eng";
-    public int ApiTimeoutSeconds { get; set; } = 45;
+    public int ApiTimeoutSeconds { get; set; } = 60;
 
     public static string FilePath => Path.Combine(Environment.GetFolderPath(
         Environment.SpecialFolder.LocalApplicationData), "AITranslator", "settings.json");

@@ -26,7 +26,7 @@ internal static class OfficialService
     public static string Notice(Settings settings)
         => UiText.Choose(settings, noticeZh, noticeEn, noticeTh);
     public static string DeviceIp { get; private set; } = "";
-    public static ApiProfile Profile => profile ?? new() { Endpoint = "https://app.translator-service.example/gateway.php/chat/completions", Model = "官网接口（连接中）" };
+    public static ApiProfile Profile => profile ?? new() { Endpoint = "https://app.service-host.example/gateway.php/chat/completions", Model = "官网接口（连接中）" };
     public static string DeviceId => identity?.Id ?? "首次启动后生成";
 
     static Identity LoadIdentity()
@@ -61,7 +61,7 @@ internal static class OfficialService
 
     static HttpRequestMessage Request(HttpMethod method, string path, object? body = null)
     {
-        HttpRequestMessage request = new(method, "https://app.translator-service.example" + path);
+        HttpRequestMessage request = new(method, "https://app.service-host.example" + path);
         if (identity is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", KeyProtection.Decrypt(identity.EncryptedToken));
         if (body is not null) request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         return request;
@@ -114,7 +114,7 @@ internal static class OfficialService
         // Only the exact gateway host, path and scheme are accepted, with no query or user info,
         // so a tampered config cannot redirect the token-bearing requests elsewhere.
         if (!Uri.TryCreate(config.Endpoint, UriKind.Absolute, out Uri? uri) || uri.Scheme != Uri.UriSchemeHttps
-            || uri.Host != "app.translator-service.example" || uri.AbsolutePath != "/gateway.php/chat/completions" || uri.Query.Length > 0 || uri.UserInfo.Length > 0
+            || uri.Host != "app.service-host.example" || uri.AbsolutePath != "/gateway.php/chat/completions" || uri.Query.Length > 0 || uri.UserInfo.Length > 0
             || string.IsNullOrWhiteSpace(config.Model) || config.Model.Length > 100) throw new InvalidDataException("官网接口配置无效");
         return (config.Endpoint, config.Model);
     }
@@ -131,7 +131,7 @@ internal static class OfficialService
     {
         try
         {
-            using HttpResponseMessage response = await client.GetAsync("https://app.translator-service.example/notices.php?version=" + Uri.EscapeDataString("1.6.10"));
+            using HttpResponseMessage response = await client.GetAsync("https://app.service-host.example/notices.php?version=" + Uri.EscapeDataString("1.6.10"));
             response.EnsureSuccessStatusCode();
             ApplyNotices(await response.Content.ReadAsStringAsync());
             NoticesChanged?.Invoke();

@@ -26,7 +26,7 @@ static class Program
             if (actual.Model != picked || string.IsNullOrWhiteSpace(actual.Text)) throw new Exception("Selected model translation failed");
             // With the official service unchecked, no profile may point at the official host.
             settings.UseOfficialApi = false;
-            if (settings.GetProfiles().Any(p => p.Endpoint.Contains("app.evvaren.cn"))) throw new Exception("Unchecked official included");
+            if (settings.GetProfiles().Any(p => p.Endpoint.Contains("app.service-host.example"))) throw new Exception("Unchecked official included");
             Console.WriteLine("PASS: official model list, selected model translation and custom-only routing");
             return;
         }

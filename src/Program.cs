@@ -121,16 +121,16 @@ internal static class OcrSelfTest
         if (ScreenSelectionForm.Selection(new Point(90, 80), new Point(-10, -20), new Size(100, 100)) != new Rectangle(0, 0, 90, 80)) throw new Exception("Reverse/clipped selection incorrect");
         // The capture bounds start at x = -200, like a monitor left of the primary one, so the
         // form must keep negative screen coordinates.
-        using (Bitmap capture=new Bitmap(200,120)) using (ScreenSelectionForm form=new ScreenSelectionForm(capture,new Rectangle(-200,0,200,120),new Settings()))
+        using (Bitmap capture=new Bitmap(200,120)) using (ScreenSelectionForm selectionForm=new ScreenSelectionForm(capture,new Rectangle(-200,0,200,120),new Settings()))
         {
-            form.Show(); Application.DoEvents(); if(form.Bounds!=new Rectangle(-200,0,200,120)) throw new Exception("Capture coordinates incorrect");
+            selectionForm.Show(); Application.DoEvents(); if(selectionForm.Bounds!=new Rectangle(-200,0,200,120)) throw new Exception("Capture coordinates incorrect");
             // The mouse handlers are protected, so reflection drives a drag from (80,60) to
             // (20,10) that yields a 60 by 50 region.
             var method=typeof(ScreenSelectionForm).GetMethod("OnMouseDown",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic)!;
-            method.Invoke(form,new object[]{new MouseEventArgs(MouseButtons.Left,1,80,60,0)});
+            method.Invoke(selectionForm,new object[]{new MouseEventArgs(MouseButtons.Left,1,80,60,0)});
             var up=typeof(ScreenSelectionForm).GetMethod("OnMouseUp",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic)!;
-            up.Invoke(form,new object[]{new MouseEventArgs(MouseButtons.Left,1,20,10,0)});
-            using Bitmap selected=form.TakeSelection(); if(selected?.Size!=new Size(60,50)) throw new Exception("Selected image dimensions incorrect"); form.Hide();
+            up.Invoke(selectionForm,new object[]{new MouseEventArgs(MouseButtons.Left,1,20,10,0)});
+            using Bitmap selected=selectionForm.TakeSelection(); if(selected?.Size!=new Size(60,50)) throw new Exception("Selected image dimensions incorrect"); selectionForm.Hide();
         }
         var ocr = new FakeOcr();
         var handler = new TestHandler();

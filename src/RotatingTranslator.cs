@@ -8,8 +8,8 @@ internal sealed record TranslationResult(string Text, int ApiNumber, string Mode
 internal sealed class RotatingTranslator(HttpClient client)
 {
     public async Task<TranslationResult> Translate(
-        Settings settings, string input, string target, Action<int, string>? progress,
-        CancellationToken token)
+        Settings settings, string input, string target, Action<int, string>? progress = null,
+        CancellationToken token = default)
     {
         // The block check repeats after Ensure and before each profile because the official
         // service can set VersionBlocked during those calls.
@@ -53,7 +53,7 @@ internal sealed class RotatingTranslator(HttpClient client)
                     Model = profile.Model,
                     SpeakerRole = settings.SpeakerRole
                 }, KeyProtection.Decrypt(profile.EncryptedKey), input, target, requestCancel.Token);
-                if (!new Uri(profile.Endpoint).Host.Equals("app.translator.example", StringComparison.OrdinalIgnoreCase))
+                if (!new Uri(profile.Endpoint).Host.Equals("app.service-host.example", StringComparison.OrdinalIgnoreCase))
                     OfficialService.Report(service.EventId, true, input.Length, text.Length, service.PromptTokens, service.CompletionTokens);
                 return new TranslationResult(text, index + 1, profile.Model);
             }
@@ -64,9 +64,9 @@ internal sealed class RotatingTranslator(HttpClient client)
                 System.ComponentModel.Win32Exception or FormatException)
             {
                 if (!Uri.TryCreate(profile.Endpoint, UriKind.Absolute, out var profileUri) ||
-                    profileUri.Host != "app.translator.example")
+                    profileUri.Host != "app.service-host.example")
                     OfficialService.Report(service.EventId, false, input.Length, 0, 0, 0);
-                var official = Uri.TryCreate(profile.Endpoint, UriKind.Absolute, out var uri) && uri.Host == "app.translator.example";
+                var official = Uri.TryCreate(profile.Endpoint, UriKind.Absolute, out var uri) && uri.Host == "app.service-host.example";
                 // Failures accumulate as "API n · label: message" and are joined with "; " if
                 // every profile fails.
                 failures.Add($"API {index + 1} · " +

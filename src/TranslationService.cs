@@ -42,7 +42,7 @@ internal sealed class TranslationService
         }, ["stream"] = false };
         // This host receives extra top-level fields; the host comparison here is case-sensitive,
         // unlike the one below.
-        if (endpoint.Host == "app.translation-backend.example") {
+        if (endpoint.Host == "app.service-host.example") {
             body["speaker_role"] = TranslatorTool.SpeakerRole.Normalize(settings.SpeakerRole);
             body["target_language"] = target;
             body["event_id"] = EventId;

@@ -1,0 +1,7 @@
+namespace TranslatorTool;
+
+/// <summary>Reads text from a screenshot on this machine.</summary>
+internal interface ILocalOcr
+{
+    Task<string> Recognize(Bitmap image, string languages, CancellationToken token);
+}
