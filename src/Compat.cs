@@ -21,6 +21,10 @@ internal static class Compat
         public static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
     }
 
+    // On .NET 5+ a response without a body has empty Content; net48 leaves it null, which the error path reads.
+    public static Task<string> ReadAsStringAsync(this HttpContent? content, CancellationToken token)
+        => content is null ? Task.FromResult("") : Polyfills.Polyfill.ReadAsStringAsync(content, token);
+
     public static IEnumerable<Rune> EnumerateRunes(this string text)
     {
         for (int i = 0; i < text.Length; i++)

@@ -36,7 +36,7 @@ static class Program
             // channel.
             if (!DistributionChannel.IsStore) throw new InvalidOperationException("Not a Microsoft Store build.");
             using Form form = new();
-            SoftwareUpdates.Check(form, false, false).GetAwaiter().GetResult();
+            Pump(() => SoftwareUpdates.Check(form, false, false));
             return;
         }
         if (args.Contains("--settings-layout-test")) { SettingsLayoutCheck.Run(); return; }
@@ -49,7 +49,16 @@ static class Program
             return;
         }
         if (args.Contains("--diagnose-api")) { ApiDiagnostics.Run().GetAwaiter().GetResult(); return; }
-        if (args.Contains("--self-test")) { SelfTest.Run().GetAwaiter().GetResult(); return; }
+        if (args.Contains("--self-test")) { Pump(SelfTest.Run); return; }
         Application.Run(new MainForm());
+    }
+
+    /// <summary>Runs a check that makes forms: their awaits resume on this thread, so it pumps messages while it waits.</summary>
+    static void Pump(Func<Task> check)
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        Task task = check();
+        while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(10); }
+        task.GetAwaiter().GetResult();
     }
 }
