@@ -30,6 +30,8 @@ trusted=/usr/local/share/ca-certificates/translatortool-standin.crt
 if ! cmp -s "$run/ca.crt" "$trusted"; then
   cp "$run/ca.crt" "$trusted"
   update-ca-certificates >/dev/null 2>&1
+  # Mono's store keeps an earlier stand-in authority of the same name and skips the new one; adding it by itself does not.
+  cert-sync "$trusted" >/dev/null
 fi
 grep -Eq "^127\.0\.0\.1[[:space:]]+$host\$" /etc/hosts || echo "127.0.0.1 $host" >>/etc/hosts
 
