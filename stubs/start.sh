@@ -10,7 +10,7 @@ port=5055
 key=sk-standin-test-key
 
 missing=()
-for package in openssl ca-certificates ca-certificates-mono curl; do
+for package in openssl ca-certificates ca-certificates-mono curl mono-devel; do
   dpkg-query -W -f='${Status}' "$package" 2>/dev/null | grep -q "ok installed" || missing+=("$package")
 done
 if ((${#missing[@]})); then
@@ -45,6 +45,8 @@ if [ -f "$run/service.pid" ]; then
   rm -f "$run/service.pid"
 fi
 
+# The installer that the update stand-in serves: a managed program, which Mono starts as Windows would start setup.exe.
+mcs -nologo -out:"$here/service/data/setup.exe" "$here/installer/Installer.cs"
 dotnet build "$here/service/ServiceStandIn.csproj" -c Release -o "$run/bin" --nologo -v q >"$run/build.log" 2>&1 || { cat "$run/build.log"; exit 1; }
 setsid nohup dotnet "$run/bin/ServiceStandIn.dll" --data "$here/service/data" --cert "$run/server.crt" --cert-key "$run/server.key" \
   --port "$port" --api-key "$key" >"$run/service.log" 2>&1 </dev/null &

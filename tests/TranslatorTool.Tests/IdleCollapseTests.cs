@@ -5,6 +5,7 @@ public sealed class IdleCollapseTests
     [Fact]
     public void AVisibleIdleWindowCollapsesToTheEdgeIcon()
     {
+        StandIn.UseFormsContext();
         using MainForm form = new(new Settings { AutoCollapse = true, CollapseIdleSeconds = 5 });
         form.Show();
 

@@ -7,6 +7,7 @@ public sealed class SettingsFormTests
     [Fact]
     public void SavedSettingsAreWrittenAndShownAgainOnReopen()
     {
+        StandIn.UseFormsContext();
         Settings saved;
         using (SettingsForm dialog = new(new Settings { UiLanguage = "English" }, null))
         {
@@ -46,6 +47,7 @@ public sealed class SettingsFormTests
     [Fact]
     public void FeedbackReachesTheServiceAndAnEmptyMessageIsNotSent()
     {
+        StandIn.UseFormsContext();
         string log = Path.Combine(StandIn.DataFolder, "feedback.jsonl");
         string message = "feedback test " + Guid.NewGuid();
         using SettingsForm dialog = new(new Settings { UiLanguage = "English" }, null);

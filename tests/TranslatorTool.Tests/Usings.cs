@@ -3,7 +3,7 @@
 
 namespace TranslatorTool.Tests;
 
-/// <summary>The stand-ins that test.sh starts (stubs/start.sh), and a message pump for form tests.</summary>
+/// <summary>The stand-ins that test.sh starts (stubs/start.sh), and the message loop's context and pump for form tests.</summary>
 internal static class StandIn
 {
     public const string CustomEndpoint = "http://127.0.0.1:5055/v1";
@@ -18,6 +18,10 @@ internal static class StandIn
             throw new DirectoryNotFoundException("stubs/service/data");
         }
     }
+
+    /// <summary>Gives a test that drives forms the Windows Forms context that Application.Run gives the program's forms, so their awaits
+    /// continue on the UI thread (xunit runs each test under its own context).</summary>
+    public static void UseFormsContext() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 
     /// <summary>Pumps messages until the condition holds, as the running program would between events.</summary>
     public static bool PumpUntil(Func<bool> condition, int seconds)
