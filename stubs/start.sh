@@ -28,10 +28,12 @@ if [ ! -f "$run/server.crt" ]; then
 fi
 trusted=/usr/local/share/ca-certificates/translatortool-standin.crt
 if ! cmp -s "$run/ca.crt" "$trusted"; then
+  # Mono's store files an authority under its subject, which a renewed one shares: within one sync, dropping the earlier
+  # authority deletes the renewed one's file, so the earlier one goes in a sync of its own first.
+  rm -f "$trusted"
+  update-ca-certificates >/dev/null 2>&1
   cp "$run/ca.crt" "$trusted"
   update-ca-certificates >/dev/null 2>&1
-  # Mono's store keeps an earlier stand-in authority of the same name and skips the new one; adding it by itself does not.
-  cert-sync "$trusted" >/dev/null
 fi
 grep -Eq "^127\.0\.0\.1[[:space:]]+$host\$" /etc/hosts || echo "127.0.0.1 $host" >>/etc/hosts
 
