@@ -19,9 +19,21 @@ internal static class StandIn
         }
     }
 
-    /// <summary>Gives a test that drives forms the Windows Forms context that Application.Run gives the program's forms, so their awaits
-    /// continue on the UI thread (xunit runs each test under its own context).</summary>
-    public static void UseFormsContext() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+    /// <summary>Gives a test that drives forms what Application.Run gives the program's forms: their awaits continue on the thread
+    /// that owns them. xunit runs each test on a pool thread under its own context, and Mono's WindowsFormsSynchronizationContext
+    /// posts to the first thread that made a control, so a context bound to this test's thread takes the place of both.</summary>
+    public static void UseFormsContext()
+    {
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        Control owner = new();
+        _ = owner.Handle;
+        SynchronizationContext.SetSynchronizationContext(new ThreadContext(owner));
+    }
+
+    private sealed class ThreadContext(Control owner) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state) => owner.BeginInvoke(callback, [state]);
+    }
 
     /// <summary>Pumps messages until the condition holds, as the running program would between events.</summary>
     public static bool PumpUntil(Func<bool> condition, int seconds)
