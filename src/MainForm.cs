@@ -458,7 +458,7 @@ internal sealed class MainForm : Form, IMessageFilter {
     protected override bool ProcessCmdKey(ref Message message, Keys keyData) {
         if (keyData == Keys.Enter) {
             if (enterHeld) { return true; }
-            if (input.Focused) { enterHeld = true; if (operation == null) { Translate(); } return true; }
+            if (input.Focused) { enterHeld = true; if (operation == null && !OfficialService.VersionBlocked) { Translate(); } return true; }
             if (execute.Focused) { enterHeld = true; if (execute.Enabled) { Send(true); } return true; }
         }
         return base.ProcessCmdKey(ref message, keyData);

@@ -35,11 +35,15 @@ internal static class OfficialService
         string path = Path.Combine(folder, "identity.json");
         if (File.Exists(path))
         {
-            Identity? old = JsonSerializer.Deserialize<Identity>(File.ReadAllText(path));
             // A stored identity is reused only if its id parses as a GUID and its token decrypts
             // to 64 characters, the length of 32 random bytes in hex; anything else is replaced by
             // a fresh identity, which then has to register again.
-            if (old is not null && Guid.TryParse(old.Id, out _) && KeyProtection.Decrypt(old.EncryptedToken).Length == 64) return old;
+            try
+            {
+                Identity? old = JsonSerializer.Deserialize<Identity>(File.ReadAllText(path));
+                if (old is not null && Guid.TryParse(old.Id, out _) && KeyProtection.Decrypt(old.EncryptedToken).Length == 64) return old;
+            }
+            catch { }
         }
         string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
         Identity next = new(Guid.NewGuid().ToString(), KeyProtection.Encrypt(token));
